@@ -1,5 +1,6 @@
 using McMaster.Extensions.CommandLineUtils;
 using System;
+using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Linq;
@@ -117,18 +118,20 @@ namespace csdassets
             /// Returns names sorted and without duplicates; the screen file must exist under the
             /// screens folder.
             /// </summary>
-            private string[] FindReferencedAssets(string screen, string extension, string expression, bool recurse=false)
+            private string[] FindReferencedAssets(string screen, string extension, string expression, bool recurse=false, HashSet<string> followed=null)
             {
                 var screenPath = getAssetPath(CsfFolder, screen, extension);
                 var document = XDocument.Load(screenPath);
                 var names = document.XPathSelectElements(expression).Select(node => node.Value);
+                followed = followed ?? new HashSet<string> { screen };
 
-                // A recursive search follows each found name as another screen file, so a screen
-                // that opens itself or a cycle of screens never ends.
+                // A recursive search follows each found name as another screen file, each screen
+                // at most once, so a screen that opens itself or a cycle of screens still ends.
                 return (!recurse 
                         ? names 
                         : names
-                            .Select(name => FindReferencedAssets(name, extension, expression, recurse: true))
+                            .Where(name => followed.Add(name))
+                            .Select(name => FindReferencedAssets(name, extension, expression, recurse: true, followed))
                             .SelectMany(assets => assets)
                             .Union(names))
                     .Distinct()
